@@ -163,7 +163,7 @@ namespace Licensing
                 return true;
             }
 
-            return LicenseSignature.TryValidate(state.TrialToken, Messages.TrialEndpoint(), null, trustedNowUtc, out _);
+            return LicenseSignature.TryValidate(state.TrialToken, Messages.DefaultPublicKey(), null, trustedNowUtc, out _);
         }
 
         public static void OpenPurchasePage()
