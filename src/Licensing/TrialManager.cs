@@ -23,6 +23,7 @@ namespace Licensing
         public static TrialResult Check(LicenseState state)
         {
             DateTime trustedNowUtc = TrustedClock.ReadTrustedUtcNow(state);
+            SignedLicenseClaims claims;
 
             if (string.IsNullOrWhiteSpace(state.TrialToken))
             {
@@ -49,7 +50,7 @@ namespace Licensing
                     return new TrialResult();
                 }
 
-                if (!LicenseSignature.TryValidate(response.token, Messages.DefaultPublicKey(), null, trustedNowUtc, out _))
+                if (!LicenseSignature.TryValidate(response.token, Messages.DefaultPublicKey(), null, trustedNowUtc, out claims))
                 {
                     return new TrialResult { VerificationRequired = true, Error = Messages.InvalidSignedToken() };
                 }
@@ -57,9 +58,7 @@ namespace Licensing
                 state.TrialToken = response.token;
                 LicenseStateStore.Save(state);
             }
-
-            SignedLicenseClaims claims;
-            if (!LicenseSignature.TryValidate(state.TrialToken, Messages.DefaultPublicKey(), null, trustedNowUtc, out claims))
+            else if (!LicenseSignature.TryValidate(state.TrialToken, Messages.DefaultPublicKey(), null, trustedNowUtc, out claims))
             {
                 return new TrialResult();
             }
