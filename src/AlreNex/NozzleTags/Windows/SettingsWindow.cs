@@ -10,7 +10,7 @@ using Licensing;
 
 namespace AlreNex.NozzleTags.Windows
 {
-    public partial class SettingsWindow : Window
+    public partial class SettingsWindow : System.Windows.Window
     {
         /// <summary>
         /// Working copy edited by the dialog; SelectedColor is set only on Save, so after Cancel it
