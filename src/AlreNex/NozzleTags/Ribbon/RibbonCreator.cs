@@ -33,6 +33,9 @@ namespace AlreNex.NozzleTags.Ribbon
                     Title = TabTitle,
                 };
                 ribbon.Tabs.Add(tab);
+                // A new tab, also one that replaces a tab removed during the session, has no
+                // panels yet.
+                _created = false;
             }
             else if (!_created)
             {
@@ -49,7 +52,7 @@ namespace AlreNex.NozzleTags.Ribbon
             // by other code are removed each time.
             RemoveLegacyRouterPanels(tab);
 
-            // Panels are built once per process; later calls only repeat the cleanup and report
+            // Panels are built once per tab; later calls only repeat the cleanup and report
             // success.
             if (_created)
             {
