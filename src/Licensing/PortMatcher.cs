@@ -102,7 +102,7 @@ namespace Licensing
                 // guess take a row that a later port would have matched exactly.
                 for (int portIndex = 0; portIndex < ordered.Count; portIndex++)
                 {
-                    int match = FindPortMatch(ordered[portIndex], candidates, used);
+                    int match = FindPortMatchByPosition(ordered[portIndex], candidates, used);
                     if (match >= 0)
                     {
                         CommitMatch(map, portIndex, candidates[match], used, match);
@@ -196,7 +196,7 @@ namespace Licensing
 
             string trimmedTag = tag.Trim();
             string trimmedUnit = string.IsNullOrWhiteSpace(unit) ? string.Empty : unit.Trim();
-            string lowerCombined = trimmedTag + Localization.Messages.P() + trimmedUnit;
+            string combined = trimmedTag + Localization.Messages.P() + trimmedUnit;
 
             double value;
             // A missing number, zero, or a negative value leaves the result at empty text and 0
@@ -206,11 +206,11 @@ namespace Licensing
                 return result;
             }
 
-            bool unitSaysMetric = lowerCombined.IndexOf(Localization.Messages.aD(), System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                  lowerCombined.IndexOf(Localization.Messages.ad(), System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+            bool unitSaysMetric = combined.IndexOf(Localization.Messages.aD(), System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+                                  combined.IndexOf(Localization.Messages.ad(), System.StringComparison.OrdinalIgnoreCase) >= 0 ||
                                   trimmedTag.StartsWith(Localization.Messages.aE(), System.StringComparison.OrdinalIgnoreCase);
-            bool unitSaysInch = lowerCombined.IndexOf(Localization.Messages.ae(), System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                lowerCombined.IndexOf(Localization.Messages.aF(), System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+            bool unitSaysInch = combined.IndexOf(Localization.Messages.ae(), System.StringComparison.OrdinalIgnoreCase) >= 0 ||
+                                combined.IndexOf(Localization.Messages.aF(), System.StringComparison.OrdinalIgnoreCase) >= 0 ||
                                 trimmedTag.IndexOf('"') >= 0 ||
                                 string.Equals(trimmedUnit, Localization.Messages.V(), System.StringComparison.OrdinalIgnoreCase);
 
@@ -679,7 +679,7 @@ namespace Licensing
         }
 
         // The nearest unused row with a position, if it lies within one drawing unit of the port.
-        private static int FindPortMatch(Port port, List<PortRecord> rows, bool[] used)
+        private static int FindPortMatchByPosition(Port port, List<PortRecord> rows, bool[] used)
         {
             int bestIndex = -1;
             double bestDistance = double.MaxValue;
@@ -790,7 +790,7 @@ namespace Licensing
             {
                 // In this pass sequence is tried before name, unlike the main passes. Every port
                 // claims a row while rows remain, including ports that are already mapped.
-                int match = FindPortMatch(ports[portIndex], rows, used);
+                int match = FindPortMatchByPosition(ports[portIndex], rows, used);
                 if (match < 0)
                 {
                     match = FindPortMatchBySequence(portIndex, rows, used);
