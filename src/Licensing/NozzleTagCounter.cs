@@ -10,7 +10,7 @@ namespace Licensing
     /// </summary>
     internal static class NozzleTagCounter
     {
-        public static int CountNozzleTags()
+        public static int RecolorNozzleTags()
         {
             Autodesk.AutoCAD.ApplicationServices.Document document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (document == null)

@@ -72,7 +72,7 @@ namespace NozzleTags.Tests
             DBText other = AddText(marked: false);
             Color stored = ColorSettingsStore.LoadColor();
 
-            Assert.Equal(1, NozzleTagCounter.CountNozzleTags());
+            Assert.Equal(1, NozzleTagCounter.RecolorNozzleTags());
 
             Assert.Equal(stored.ColorMethod, marked.Color.ColorMethod);
             Assert.Equal((stored.Red, stored.Green, stored.Blue), (marked.Color.Red, marked.Color.Green, marked.Color.Blue));

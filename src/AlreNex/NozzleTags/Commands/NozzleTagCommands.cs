@@ -67,7 +67,7 @@ namespace AlreNex.NozzleTags.Commands
             }
 
             ColorSettingsStore.SaveColor(window.SelectedColor);
-            int recolored = NozzleTagCounter.CountNozzleTags();
+            int recolored = NozzleTagCounter.RecolorNozzleTags();
             document.Editor.WriteMessage("\nTag color applied to " + recolored + " nozzle tag(s).");
         }
 
